@@ -1,0 +1,7 @@
+using System;
+
+namespace EvdaTec.VisualStudio {
+    public class LicenseEventArgs : EventArgs {
+        public LicenseInfo License { get; set; }
+    }
+}
