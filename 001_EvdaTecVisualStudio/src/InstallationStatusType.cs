@@ -1,0 +1,7 @@
+namespace EvdaTec.VisualStudio {
+    internal enum InstallationStatusType {
+        HasFormsAndXamlButNoLiveXaml,
+        HasLiveXamlButNoFormsOrXaml,
+        HasLiveXamlAndFormsAndXaml
+    }
+}
