@@ -222,7 +222,8 @@ namespace EvdaTec.Server
 							UdpClient client = new UdpClient (ep);
 							client.Client.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 							client.Client.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
-							var endpoint = new IPEndPoint(IPAddress.Broadcast, 53050);
+							var broadcastAddress = Environment.GetEnvironmentVariable("EVDATEC_BROADCAST_ADDRESS");
+							var endpoint = new IPEndPoint(string.IsNullOrEmpty(broadcastAddress) ? IPAddress.Broadcast : IPAddress.Parse(broadcastAddress), 53050);
 							int bytesSent = 0;
 							while(bytesSent < bytesToRead)
 							{
