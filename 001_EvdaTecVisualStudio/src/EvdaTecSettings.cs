@@ -44,15 +44,25 @@ namespace EvdaTec.VisualStudio {
             set => Set("Enable20BetaSupport", value);
         }
 
+        public static string LicensingServer {
+            get => Get("LicensingServer", "https://www.licensing.example");
+            set => Set("LicensingServer", value);
+        }
+
+        public static string NewsServer {
+            get => Get("NewsServer", "https://www.news.example");
+            set => Set("NewsServer", value);
+        }
+
         public static void UpdateLastUsage() {
             Set("LastUsage", DateTime.UtcNow);
         }
 
-        private static string Get(string name) {
+        private static string Get(string name, string defaultValue = "") {
             lock (_sync) {
                 if (!File.Exists(FilePath))
-                    return string.Empty;
-                return (string)XDocument.Load(FilePath).Root.Element(name) ?? string.Empty;
+                    return defaultValue;
+                return (string)XDocument.Load(FilePath).Root.Element(name) ?? defaultValue;
             }
         }
 

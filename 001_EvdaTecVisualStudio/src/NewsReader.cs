@@ -10,7 +10,7 @@ namespace EvdaTec.VisualStudio {
     class NewsReader {
         public Task<NewsItem[]> LoadNews() {
             var client = new WebClient();
-            return client.DownloadStringTaskAsync("https://www.news.example/news/xml").ContinueWith(t => {
+            return client.DownloadStringTaskAsync(EvdaTecSettings.NewsServer + "/news/xml").ContinueWith(t => {
                 if (!t.IsFaulted) {
                     var xml = t.Result;
 

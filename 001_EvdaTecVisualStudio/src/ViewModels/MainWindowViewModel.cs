@@ -425,7 +425,7 @@ namespace EvdaTec.VisualStudio.ViewModels
 							};
 						}
 					
-						var response = await client.UploadValuesTaskAsync("https://www.licensing.example/getlicense", values);
+						var response = await client.UploadValuesTaskAsync(EvdaTecSettings.LicensingServer + "/getlicense", values);
 						var licenseKey = Encoding.ASCII.GetString(response);
 						EvdaTecSettings.LicenseKey = licenseKey;
 						Activation.LoadLicenseInfo();
@@ -461,7 +461,7 @@ namespace EvdaTec.VisualStudio.ViewModels
 							["accessKey"] = LicenseInfo.AccessKey
 						};
 
-						var response = await client.UploadValuesTaskAsync("https://www.licensing.example/getpassword", values);
+						var response = await client.UploadValuesTaskAsync(EvdaTecSettings.LicensingServer + "/getpassword", values);
 						var password = Encoding.ASCII.GetString(response);
 						EvdaTecSettings.SubscriptionPassword = password;
 						SubscriptionPassword = password;
@@ -503,7 +503,7 @@ namespace EvdaTec.VisualStudio.ViewModels
 						["message"] = FeedbackMessage + Environment.NewLine + FeedbackEmail
 					};
 
-					await client.UploadValuesTaskAsync("https://www.licensing.example/postfeedback", values);
+					await client.UploadValuesTaskAsync(EvdaTecSettings.LicensingServer + "/postfeedback", values);
 
 					MessageBox.Show("Your feedback has been submitted. Thanks!");
 					FeedbackMessage = "";
@@ -533,7 +533,7 @@ namespace EvdaTec.VisualStudio.ViewModels
 					{
 						["accessKey"] = LicenseInfo.AccessKey
 					};
-					var response = await client.UploadValuesTaskAsync("https://www.licensing.example/trial", values);
+					var response = await client.UploadValuesTaskAsync(EvdaTecSettings.LicensingServer + "/trial", values);
 					var licenseKey = Encoding.ASCII.GetString(response);
 					var newInfo = new LicenseInfo(licenseKey, LicenseInfo.AccessKey);
 					if (newInfo.IsMalformed) throw new Exception("Invalid LicenseKey");
