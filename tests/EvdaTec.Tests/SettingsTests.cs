@@ -19,6 +19,7 @@ namespace EvdaTec.Tests
             Assert.Equal("", EvdaTecSettings.SubscriberEmail);
             Assert.Equal(0, EvdaTecSettings.LiveUpdatesLeft);
             Assert.False(EvdaTecSettings.DontShowWindowOnStartup);
+            Assert.Equal("https://www.licensing.example", EvdaTecSettings.LicensingServer);
             Assert.False(File.Exists(EvdaTecSettings.FilePath));
         }
 
