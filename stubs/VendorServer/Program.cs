@@ -26,9 +26,10 @@ namespace VendorServer
 				var context = listener.GetContext();
 				var request = context.Request;
 				var response = context.Response;
-				Console.WriteLine(request.HttpMethod + " " + request.Url.AbsolutePath);
+				var route = request.HttpMethod + " " + request.Url.AbsolutePath;
+				Console.WriteLine(route);
 
-				switch (request.HttpMethod + " " + request.Url.AbsolutePath)
+				switch (route)
 				{
 					case "POST /trial":
 					case "POST /getlicense":
