@@ -23,7 +23,7 @@ namespace EvdaTec.VisualStudio {
                     return;
 
                 foreach (Project project in dte.Solution.Projects) {
-                    if (project.Object == null)
+                    if (!(project.Object is VSProject))
                         continue;
 
                     var referenceNames = GetReferenceNames((VSProject)project.Object);
@@ -40,8 +40,8 @@ namespace EvdaTec.VisualStudio {
                     if (hasXamlPage && hasFormsReference && !hasLiveXamlReference) {
                         //1. It has Xaml pages and Xamarin Forms, but no LiveXaml - install opportunity
                         CreateInstallAction(viewModel, installer, project, status);
-                    } else if (!hasXamlPage && hasLiveXamlReference) {
-                        //2. It has no Xaml but LiveXaml - uninstall opportunity
+                    } else if ((!hasXamlPage || !hasFormsReference) && hasLiveXamlReference) {
+                        //2. It has no Xaml or no Forms but LiveXaml - uninstall opportunity
                         CreateUninstallAction(viewModel, uninstaller, project, status, InstallationStatusType.HasLiveXamlButNoFormsOrXaml);
                     } else if (hasLiveXamlReference && hasXamlPage) {
                         CreateUninstallAction(viewModel, uninstaller, project, status, InstallationStatusType.HasLiveXamlAndFormsAndXaml);

@@ -11,6 +11,7 @@ namespace EvdaTec.VisualStudio {
         public Task<NewsItem[]> LoadNews() {
             var client = new WebClient();
             return client.DownloadStringTaskAsync(EvdaTecSettings.NewsServer + "/news/xml").ContinueWith(t => {
+                client.Dispose();
                 if (!t.IsFaulted) {
                     var xml = t.Result;
 

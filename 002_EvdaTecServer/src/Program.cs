@@ -62,6 +62,7 @@ namespace EvdaTec.Server
 				var socket = _handshakeListener.EndAcceptSocket(ar);
 				SendHandshakeResponses(socket).ContinueWith(t =>
 				{
+					socket.Close();
 					if (t.Exception != null)
 					{
 						Console.WriteLine("Handshake failed");
@@ -147,12 +148,13 @@ namespace EvdaTec.Server
 				var bytesToRead = socket.EndReceive(ar);
 				var clients = tcpListener == _tcpListener ? _clients : _clients20;
 				var buffer = context.Buffer;
-				Logger.WriteLine($"Message received ({bytesToRead}), number of clients: {_clients.Count}");
+				Logger.WriteLine($"Message received ({bytesToRead}), number of clients: {clients.Count}");
 
 				if (bytesToRead == 0)
 				{
 					lock (_sync)
 						clients.Remove(socket);
+					socket.Close();
 					return;
 				}
 
@@ -175,7 +177,10 @@ namespace EvdaTec.Server
 					}
 
 					foreach (var failedClient in failed)
+					{
 						clients.Remove(failedClient);
+						failedClient.Close();
+					}
 				}
 
 				SendBroadcast(buffer, bytesToRead);
@@ -185,6 +190,13 @@ namespace EvdaTec.Server
 			catch (Exception ex)
 			{
 				Logger.WriteLine("EndReceive failed: " + ex.Message);
+				var failedSocket = ((ConnectionInfo)ar.AsyncState).Socket;
+				lock (_sync)
+				{
+					_clients.Remove(failedSocket);
+					_clients20.Remove(failedSocket);
+				}
+				failedSocket.Close();
 			}
 		}
 
@@ -219,7 +231,7 @@ namespace EvdaTec.Server
 
 							IPEndPoint ep = new IPEndPoint (addr.Address, 0);
 
-							UdpClient client = new UdpClient (ep);
+							using UdpClient client = new UdpClient (ep);
 							client.Client.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 							client.Client.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
 							var broadcastAddress = Environment.GetEnvironmentVariable("EVDATEC_BROADCAST_ADDRESS");

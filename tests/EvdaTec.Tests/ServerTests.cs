@@ -69,6 +69,11 @@ namespace EvdaTec.Tests
                         do
                             datagram = Encoding.ASCII.GetString(udp.Receive(ref from));
                         while (datagram != "hello relay");
+
+                        var openHandles = Directory.GetFileSystemEntries("/proc/self/fd").Length;
+                        for (var i = 0; i < 20; i++)
+                            Echo(first, "again");
+                        Assert.InRange(Directory.GetFileSystemEntries("/proc/self/fd").Length, 0, openHandles + 5);
                     }
                 }
 
