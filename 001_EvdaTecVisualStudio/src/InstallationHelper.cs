@@ -23,10 +23,10 @@ namespace EvdaTec.VisualStudio {
                     return;
 
                 foreach (Project project in dte.Solution.Projects) {
-                    if (!(project.Object is VSProject))
+                    if (!(project.Object is VSProject vsProject))
                         continue;
 
-                    var referenceNames = GetReferenceNames((VSProject)project.Object);
+                    var referenceNames = GetReferenceNames(vsProject);
 
                     var hasFormsReference = referenceNames.Any(name => name.StartsWith("Xamarin.Forms."));
 
