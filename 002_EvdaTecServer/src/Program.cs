@@ -44,8 +44,8 @@ namespace EvdaTec.Server
 			}
 			catch (Exception ex)
 			{
-				var userDir = Path.GetTempPath();
-				var crashlogFile = Path.Combine(userDir, "xfl-crash.log");
+				var tempPath = Path.GetTempPath();
+				var crashlogFile = Path.Combine(tempPath, "xfl-crash.log");
 				Console.WriteLine(ex);
 				File.WriteAllText(crashlogFile, ex.ToString());
 			}
@@ -81,7 +81,7 @@ namespace EvdaTec.Server
 			for(int i = 0; i < 10; i++)
 			{
 				await Task.Delay(50);
-				socket.Send(new byte[] { (byte)170 });
+				socket.Send(new byte[] { 170 });
 				Console.Write(".");
 			}
 			Console.WriteLine();
@@ -204,34 +204,32 @@ namespace EvdaTec.Server
 		{
 			try
 			{
-				var anys = NetworkInterface.GetAllNetworkInterfaces();
+				var networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
 
-				foreach (var any in anys)
+				foreach (var networkInterface in networkInterfaces)
 				{
 					try
 					{
-						if (any.OperationalStatus != OperationalStatus.Up)
+						if (networkInterface.OperationalStatus != OperationalStatus.Up)
 							continue;
 
-						if (!any.SupportsMulticast)
+						if (!networkInterface.SupportsMulticast)
 							continue;
 						
-						if (any.GetIPProperties().GetIPv4Properties() == null)
+						if (networkInterface.GetIPProperties().GetIPv4Properties() == null)
 							continue;
 
-						var index = any.GetIPProperties().GetIPv4Properties().Index;
+						var index = networkInterface.GetIPProperties().GetIPv4Properties().Index;
 
 						if (NetworkInterface.LoopbackInterfaceIndex == index)
 							continue;
 						
-						foreach (var addr in any.GetIPProperties().UnicastAddresses)
+						foreach (var addr in networkInterface.GetIPProperties().UnicastAddresses)
 						{
 							if (addr.Address.AddressFamily != AddressFamily.InterNetwork)
 								continue;
 
-							IPEndPoint ep = new IPEndPoint (addr.Address, 0);
-
-							using UdpClient client = new UdpClient (ep);
+							using UdpClient client = new UdpClient (new IPEndPoint (addr.Address, 0));
 							client.Client.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 							client.Client.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
 							var broadcastAddress = Environment.GetEnvironmentVariable("EVDATEC_BROADCAST_ADDRESS");
@@ -247,7 +245,7 @@ namespace EvdaTec.Server
 					}
 					catch (Exception ex)
 					{
-						Logger.WriteLine("SendBroadcast failed for " + any.Description);
+						Logger.WriteLine("SendBroadcast failed for " + networkInterface.Description);
 						Logger.WriteLine(ex.ToString());
 					}
 				}
