@@ -35,16 +35,14 @@ namespace EvdaTec.VisualStudio {
 
                     var hasLiveXamlReference = installerServices.IsPackageInstalled(project, "LiveXAML");
 
-                    InstallationStatus status = null;
-
                     if (hasXamlPage && hasFormsReference && !hasLiveXamlReference) {
                         //1. It has Xaml pages and Xamarin Forms, but no LiveXaml - install opportunity
-                        CreateInstallAction(viewModel, installer, project, status);
+                        CreateInstallAction(viewModel, installer, project);
                     } else if ((!hasXamlPage || !hasFormsReference) && hasLiveXamlReference) {
                         //2. It has no Xaml or no Forms but LiveXaml - uninstall opportunity
-                        CreateUninstallAction(viewModel, uninstaller, project, status, InstallationStatusType.HasLiveXamlButNoFormsOrXaml);
+                        CreateUninstallAction(viewModel, uninstaller, project, InstallationStatusType.HasLiveXamlButNoFormsOrXaml);
                     } else if (hasLiveXamlReference && hasXamlPage) {
-                        CreateUninstallAction(viewModel, uninstaller, project, status, InstallationStatusType.HasLiveXamlAndFormsAndXaml);
+                        CreateUninstallAction(viewModel, uninstaller, project, InstallationStatusType.HasLiveXamlAndFormsAndXaml);
                     }
                 }
             } catch (Exception e) {
@@ -53,8 +51,8 @@ namespace EvdaTec.VisualStudio {
             }
         }
 
-        private static void CreateUninstallAction(MainWindowViewModel viewModel, IVsPackageUninstaller uninstaller, Project project, InstallationStatus status, InstallationStatusType installationStatusType) {
-            status = new InstallationStatus {
+        private static void CreateUninstallAction(MainWindowViewModel viewModel, IVsPackageUninstaller uninstaller, Project project, InstallationStatusType installationStatusType) {
+            var status = new InstallationStatus {
                 ProjectName = project.Name,
                 StatusType = installationStatusType,
                 DoAction = new ActionCommand(_ => {
@@ -69,8 +67,8 @@ namespace EvdaTec.VisualStudio {
             viewModel.Projects.Add(status);
         }
 
-        private static void CreateInstallAction(MainWindowViewModel viewModel, IVsPackageInstaller installer, Project project, InstallationStatus status) {
-            status = new InstallationStatus {
+        private static void CreateInstallAction(MainWindowViewModel viewModel, IVsPackageInstaller installer, Project project) {
+            var status = new InstallationStatus {
                 ProjectName = project.Name,
                 StatusType = InstallationStatusType.HasFormsAndXamlButNoLiveXaml,
                 DoAction = new ActionCommand(_ => {
