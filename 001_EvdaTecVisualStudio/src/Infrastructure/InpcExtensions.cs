@@ -9,13 +9,13 @@ namespace EvdaTec.VisualStudio.Infrastructure
     {
         public static IDisposable ReactOnChange<THost, TMember>(this THost host, Expression<Func<THost, TMember>> member, Action action) where THost : INotifyPropertyChanged
         {
-            var me = member.Body as MemberExpression;
-            if (me != null)
+            var memberExpression = member.Body as MemberExpression;
+            if (memberExpression != null)
             {
-                var pi = me.Member as PropertyInfo;
-                if (pi != null)
+                var propertyInfo = memberExpression.Member as PropertyInfo;
+                if (propertyInfo != null)
                 {
-                    PropertyChangedEventHandler handler = delegate (object s, PropertyChangedEventArgs e) { if (e.PropertyName == pi.Name) action.Invoke(); };
+                    PropertyChangedEventHandler handler = delegate (object s, PropertyChangedEventArgs e) { if (e.PropertyName == propertyInfo.Name) action.Invoke(); };
                     host.PropertyChanged += handler;
                     return new ActionDisposable(() => host.PropertyChanged -= handler);
                 }
