@@ -1,6 +1,4 @@
-using System.CodeDom.Compiler;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using EvdaTec.VisualStudio.Models;
 
 namespace EvdaTec.VisualStudio.ViewModels
@@ -29,8 +27,7 @@ namespace EvdaTec.VisualStudio.ViewModels
         
         public virtual void OnPropertyChanged(string propertyName)
         {
-            var h = PropertyChanged;
-            h?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }
