@@ -1,27 +1,13 @@
 using System;
 using System.Threading.Tasks;
-using System.Windows.Input;
+using EvdaTec.VisualStudio.Infrastructure;
 
 namespace EvdaTec.Common
 {
-    class TaskCommand : ICommand
+    class TaskCommand : ActionCommand
     {
-        private Func<object, Task> _action;
-        public TaskCommand(Func<object, Task> action)
+        public TaskCommand(Func<object, Task> action) : base(async parameter => await action.Invoke(parameter))
         {
-            _action = action;
-        }
-
-        public event EventHandler CanExecuteChanged { add { } remove { } }
-
-        public bool CanExecute(object parameter)
-        {
-            return true;
-        }
-
-        public async void Execute(object parameter)
-        {
-            await _action.Invoke(parameter);
         }
     }
 }
